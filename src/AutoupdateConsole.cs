@@ -375,10 +375,8 @@ namespace AutoupdateClient
                 sUrl = _sWebServiceUrl;
             else
             {
-                Uri objUri = new Uri(objAutoupdateWebService.Url);
-                // When no registry URL is set, only the scheme, such as "http", is returned, not
-                // the full URL.
-                sUrl = objUri.Scheme;
+                // Without a registry URL the proxy keeps the URL of App.config.
+                sUrl = objAutoupdateWebService.Url;
             }
             return sUrl;
         }
@@ -963,8 +961,7 @@ namespace AutoupdateClient
 
 		public void DoResumeInstallation(AutoupdateLib.eUpdateart pUpdateart)
 		{
-			// _sUpdateart is not set yet, so this line logs the previous or an empty value.
-			WriteToLog("DoResumeInstallation", "gestartet. Updateart: " + _sUpdateart, EventLogEntryType.Information);
+			WriteToLog("DoResumeInstallation", "gestartet. Updateart: " + pUpdateart.ToString(), EventLogEntryType.Information);
 			if (InitUpdateart(pUpdateart))
 			{
 				if (ResumeInstallation())
