@@ -1,0 +1,2 @@
+CREATE TABLE StatistikVersion (Version text NOT NULL);
+INSERT INTO StatistikVersion VALUES ('1.1');
