@@ -313,7 +313,7 @@ namespace AutoupdateClient
             request.Proxy = objAutoupdateWebService.Proxy;
             try
             {
-                request.GetResponse();
+                request.GetResponse().Close();
                 bSuccess = true;
                 _sLastError = "";
             }
@@ -736,6 +736,7 @@ namespace AutoupdateClient
 			string sResult;
 			bool bSuccess = false;
 			bool bResumeProgrammInstallation = false;
+			bool bInstallationAktivGesetzt = false;
 			WriteToLog("InstallUpdate", "gestarted. Updateart: " + _sUpdateart, EventLogEntryType.Information);
 			sResult = "";
 			try 
@@ -768,7 +769,8 @@ namespace AutoupdateClient
 					{
 						// The lock is set before the last-user check, so another instance sees it
 						// while this one decides.
-						if (!SetInstallationAktiv(true))
+						bInstallationAktivGesetzt = SetInstallationAktiv(true);
+						if (!bInstallationAktivGesetzt)
 						{
 							_sFehlermeldung = "Installations-Sperre konnte nicht gesetzt werden.";
 							WriteToLog("DownloadUpdate", _sFehlermeldung, EventLogEntryType.Error);
@@ -863,6 +865,11 @@ namespace AutoupdateClient
 			{
 				_sFehlermeldung = e.Message;
 				WriteToLog("InstallUpdate: " + e.Source, _sFehlermeldung, EventLogEntryType.Error);
+				// A lock that this run set is released here too, unless the setup already has it.
+				if (bInstallationAktivGesetzt && !bResumeProgrammInstallation)
+				{
+					SetInstallationAktiv(false);
+				}
 				bResumeProgrammInstallation = false;
 			}
 			WriteToLog("InstallUpdate", "beendet. Resultat: " + bSuccess.ToString() + ", InstallVersion: " + mobjAutoupdateLib.InstallVersion, EventLogEntryType.Information);
@@ -993,8 +1000,8 @@ namespace AutoupdateClient
 				_sDownloadURL = _sResumeDownloadURL;
 				_iActiveDownload = _iResumeActiveDownload;
 				var objXMLDoc = new XmlDocument();
-				// The result file must exist; if it is missing, Load throws, the catch returns
-				// false, and the installation lock stays set.
+				// The result file must exist; if it is missing, Load throws, and the catch releases
+				// the installation lock and returns false.
 				objXMLDoc.Load(_sCommonAutoupdateDataDir + @"\ResumeInstallationResult.xml");
 				mobjAutoupdateLib.Status = GetInnerInt(objXMLDoc, "status");
 				WriteToLog("ResumeInstallation", "Status: " + mobjAutoupdateLib.GetAutoupdateStatusDescription(mobjAutoupdateLib.Status),EventLogEntryType.Information);
@@ -1036,6 +1043,7 @@ namespace AutoupdateClient
 			{
 				_sFehlermeldung = e.Message;
 				WriteToLog("ResumeInstallation: " + e.Source, _sFehlermeldung, EventLogEntryType.Error);
+				SetInstallationAktiv(false);
 				bSuccess = false;
 			}
 			WriteToLog("ResumeInstallation", "beendet. Resultat: " + bSuccess.ToString() + ", InstallVersion: " + mobjAutoupdateLib.InstallVersion, EventLogEntryType.Information);
