@@ -282,24 +282,24 @@ namespace AutoupdateClient
         {
             if (!_bResumeInstallation)
             {
-                string pstrProxySettingsPath = _sLocalInstallationsverzeichnis + @"\proxySettings.xml";
+                string sProxySettingsPath = _sLocalInstallationsverzeichnis + @"\proxySettings.xml";
                 string sContent = "<ProxySettings>";
 
                 AutoupdateWebService.AutoupdateWebService objAutoupdateWebService = GetAutoupdateWebService();
                 System.Net.IWebProxy proxy = objAutoupdateWebService.Proxy;
-                Uri uri1 = new Uri(objAutoupdateWebService.Url);
-                Uri uri2 = proxy.GetProxy(uri1);
+                Uri objWebServiceUri = new Uri(objAutoupdateWebService.Url);
+                Uri objProxyUri = proxy.GetProxy(objWebServiceUri);
                 // GetProxy returns the same URI when no proxy is used; only then is the file left
                 // with an empty root.
-                if (uri1 != uri2)
+                if (objWebServiceUri != objProxyUri)
                 {
-                    WebProxy objWebProxy = new WebProxy(uri2);
+                    WebProxy objWebProxy = new WebProxy(objProxyUri);
                     string sHost = objWebProxy.Address.Host;
                     string sPort = objWebProxy.Address.Port.ToString();
                     sContent += "<Host>" + sHost + "</Host>" + "<Port>" + sPort + "</Port>";
                 }
                 sContent += "</ProxySettings>";
-                FileHelper.WriteFile(pstrProxySettingsPath, sContent);
+                FileHelper.WriteFile(sProxySettingsPath, sContent);
             }
         }
 
@@ -358,11 +358,11 @@ namespace AutoupdateClient
             AutoupdateWebService.AutoupdateWebService objAutoupdateWebService = GetAutoupdateWebService();
             sInfo = "WebserviceUrl: " + GetAutoupdateWebServiceUrl(objAutoupdateWebService);
             IWebProxy proxy = objAutoupdateWebService.Proxy;
-            Uri uri1 = new Uri(objAutoupdateWebService.Url);
-            Uri uri2 = proxy.GetProxy(uri1);
-            if (uri1 != uri2)
+            Uri objWebServiceUri = new Uri(objAutoupdateWebService.Url);
+            Uri objProxyUri = proxy.GetProxy(objWebServiceUri);
+            if (objWebServiceUri != objProxyUri)
             {
-                WebProxy objWebProxy = new WebProxy(uri2);
+                WebProxy objWebProxy = new WebProxy(objProxyUri);
                 sInfo += "; ProxyHost: " + objWebProxy.Address.Host + "; ProxyPort: " + objWebProxy.Address.Port;
             }
             return sInfo;
@@ -396,18 +396,18 @@ namespace AutoupdateClient
             // WebRequest.DefaultWebProxy. A port that is not numeric makes Convert.ToInt32 throw.
             if (_bResumeInstallation)
             {
-                string pstrProxySettingsPath = _sLocalInstallationsverzeichnis + @"\proxySettings.xml";
-                if (File.Exists(pstrProxySettingsPath))
+                string sProxySettingsPath = _sLocalInstallationsverzeichnis + @"\proxySettings.xml";
+                if (File.Exists(sProxySettingsPath))
                 {
                     XmlDocument objProxySettings = new XmlDocument();
-                    objProxySettings.Load(pstrProxySettingsPath);
+                    objProxySettings.Load(sProxySettingsPath);
                     XmlNode objHost = objProxySettings.DocumentElement.SelectSingleNode("Host");
                     XmlNode objPort = objProxySettings.DocumentElement.SelectSingleNode("Port");
                     if (objHost != null && objHost.InnerXml.Length > 0 && objPort != null && objPort.InnerXml.Length > 0)
                     {
-                        string pstrProxyHost = objHost.InnerXml;
-                        int pstrProxyPort = Convert.ToInt32(objPort.InnerXml);
-                        objAutoupdateWebService.Proxy = new WebProxy(pstrProxyHost, pstrProxyPort);
+                        string sProxyHost = objHost.InnerXml;
+                        int iProxyPort = Convert.ToInt32(objPort.InnerXml);
+                        objAutoupdateWebService.Proxy = new WebProxy(sProxyHost, iProxyPort);
                     }
                 }
             }
