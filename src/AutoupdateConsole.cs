@@ -286,7 +286,7 @@ namespace AutoupdateClient
                 string sContent = "<ProxySettings>";
 
                 AutoupdateWebService.AutoupdateWebService objAutoupdateWebService = GetAutoupdateWebService();
-                System.Net.IWebProxy proxy = objAutoupdateWebService.Proxy;
+                IWebProxy proxy = objAutoupdateWebService.Proxy;
                 Uri objWebServiceUri = new Uri(objAutoupdateWebService.Url);
                 Uri objProxyUri = proxy.GetProxy(objWebServiceUri);
                 // GetProxy returns the same URI when no proxy is used; only then is the file left
@@ -294,9 +294,7 @@ namespace AutoupdateClient
                 if (objWebServiceUri != objProxyUri)
                 {
                     WebProxy objWebProxy = new WebProxy(objProxyUri);
-                    string sHost = objWebProxy.Address.Host;
-                    string sPort = objWebProxy.Address.Port.ToString();
-                    sContent += "<Host>" + sHost + "</Host>" + "<Port>" + sPort + "</Port>";
+                    sContent += "<Host>" + objWebProxy.Address.Host + "</Host>" + "<Port>" + objWebProxy.Address.Port + "</Port>";
                 }
                 sContent += "</ProxySettings>";
                 FileHelper.WriteFile(sProxySettingsPath, sContent);
@@ -354,9 +352,8 @@ namespace AutoupdateClient
 
         private string GetAutoupdateWebServiceInfo()
         {
-            string sInfo = null;
             AutoupdateWebService.AutoupdateWebService objAutoupdateWebService = GetAutoupdateWebService();
-            sInfo = "WebserviceUrl: " + GetAutoupdateWebServiceUrl(objAutoupdateWebService);
+            string sInfo = "WebserviceUrl: " + GetAutoupdateWebServiceUrl(objAutoupdateWebService);
             IWebProxy proxy = objAutoupdateWebService.Proxy;
             Uri objWebServiceUri = new Uri(objAutoupdateWebService.Url);
             Uri objProxyUri = proxy.GetProxy(objWebServiceUri);
@@ -1196,12 +1193,12 @@ namespace AutoupdateClient
 				}
 				else
 				{
-					WriteToLog("GetAutoupdateParameter", "AutoupdateParameter konnten nicht gelesen werden", System.Diagnostics.EventLogEntryType.Error);
+					WriteToLog("GetAutoupdateParameter", "AutoupdateParameter konnten nicht gelesen werden", EventLogEntryType.Error);
 				}
 			}
 			catch (Exception e) 
 			{
-				WriteToLog("GetAutoupdateParameter: " + e.Source, e.Message, System.Diagnostics.EventLogEntryType.Error);
+				WriteToLog("GetAutoupdateParameter: " + e.Source, e.Message, EventLogEntryType.Error);
 				bSuccess = false;
 			}
 			return bSuccess;
