@@ -745,7 +745,7 @@ namespace AutoupdateClient
 				}
 				else
  				{
-					bool bInstallProgramm = true;
+					bool bInstall = true;
 					if (IsInstallationAktiv()) 
 					{
 						_sFehlermeldung = _sUpdateart + "-Installation ist aktiv seit " + mobjAutoupdateLib.InstallationAktivSeit.ToString() + "!";
@@ -754,7 +754,7 @@ namespace AutoupdateClient
 						// blocks until 12:00, after which it is treated as stale and overridden.
 						if (mobjAutoupdateLib.InstallationAktivSeit.AddHours(4) > DateTime.Now) 
 						{
-							bInstallProgramm = false;
+							bInstall = false;
 						}
 						else
 						{
@@ -762,7 +762,7 @@ namespace AutoupdateClient
 							WriteToLog("InstallUpdate", _sFehlermeldung, EventLogEntryType.Information);
 						}
 					}
-					if (bInstallProgramm)
+					if (bInstall)
 					{
 						// The lock is set before the last-user check, so another instance sees it
 						// while this one decides.
